@@ -395,5 +395,18 @@ namespace BackupUtility
 
         [System.Runtime.Serialization.DataMember()]
         public string[] TrayFormTable;
+
+        /// <summary>
+        /// DataContractSerializer runs no field initialiser, so the initial values are set here.
+        /// </summary>
+        [System.Runtime.Serialization.OnDeserializing()]
+        void OnDeserializing(System.Runtime.Serialization.StreamingContext context)
+        {
+            RegistryData initial = new RegistryData();
+            foreach (System.Reflection.FieldInfo field in GetType().GetFields())
+            {
+                field.SetValue(this, field.GetValue(initial));
+            }
+        }
     }
 }
