@@ -24,6 +24,9 @@ namespace BackupUtility
 
             try
             {
+                // A start with no arguments has the wrong arguments.
+                if (args.Length < 2) { return 3; }
+
                 using (Mutex mutex = new Mutex(false, MutexName))
                 {
                     // A zero timeout makes this a non-blocking probe: false means another instance
@@ -31,9 +34,7 @@ namespace BackupUtility
                     // backup or restore work.
                     if (!mutex.WaitOne(0, false))
                     {
-                        // args[0] is the executable path, so args[1] is the first real argument;
-                        // starting with no arguments throws IndexOutOfRangeException, which the
-                        // outer catch shows as a message box, and Main then returns 0.
+                        // args[0] is the executable path, so args[1] is the first real argument.
                         if (args[1].Contains("/DeviceSettingApply"))
                         {
                             // If the message box of kind 1 is already on screen, no second one is
@@ -162,8 +163,9 @@ namespace BackupUtility
             }
             catch (Exception exception)
             {
-                // Any exception is reported only as text; result keeps the value it had when the
-                // exception was thrown, often 0.
+                // An exception in a /S or /R job is that job's failure, as Save and Restore report it.
+                if (args[1] == "/S") { result = 5; }
+                else if (args[1] == "/R") { result = 7; }
                 MessageBox.Show(exception.Message);
             }
 
@@ -202,11 +204,13 @@ namespace BackupUtility
                 {
                     // 実行ファイルのパスが同じでプロセスＩＤが違うときは、
                     // 二重起動されている
-                    string p1 = p.MainModule.FileName;
+                    // Another user's process can't be read: it is not counted, and Main shows its
+                    // message box instead.
+                    string p1;
+                    try { p1 = p.MainModule.FileName; }
+                    catch (System.ComponentModel.Win32Exception) { continue; }
                     // Processes with the same name but a different executable path are not
-                    // counted; the comparison ignores case, as Windows paths do. Reading
-                    // MainModule of another user's process can throw, which ends up in the catch
-                    // in Main.
+                    // counted; the comparison ignores case, as Windows paths do.
                     string p2 = curProcess.MainModule.FileName;
                     if (string.Compare(p1, p2, true) == 0)
                     {

@@ -21,6 +21,8 @@ namespace BackupUtility
             // Printer names are case-insensitive, as the registry's key names are.
             printerBox.SelectedIndex = printerBox.FindStringExact(mng.printerName);
             folderBox.Text = mng.folderPath;
+            // The folder follows the chosen printer, so that one printer is not saved over another's backup.
+            printerBox.SelectedIndexChanged += (sender, e) => folderBox.Text = new Manager(new string[] { "/n", (string)printerBox.SelectedItem }).folderPath;
 
             Button browse = new Button { Text = "...", Location = new Point(435, 41), Width = 35 };
             browse.Click += Browse_Click;
